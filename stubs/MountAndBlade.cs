@@ -151,15 +151,14 @@ namespace TaleWorlds.MountAndBlade
 
     public class Agent
     {
-        private static int _nextIndex;
-
         public enum ControllerType { None, AI, Player }
 
         public enum MovementControlFlag { None, Action }
 
         public Agent(Team team, Formation formation, Vec3 position)
         {
-            Index = _nextIndex++;
+            // As in the game, indices count from 0 again in each mission.
+            Index = Mission.Current.Agents.Count;
             Team = team;
             Formation = formation;
             Position = position;

@@ -21,9 +21,9 @@ namespace BallistaOnBattleField.Tests
     /// <summary>
     /// Each test loads the module and plays a field battle on the game's stand-in, as the game
     /// joins them: the player's team at x 1000 (its agent, Infantry at y 30, Ranged at y 0),
-    /// the enemy's ahead along x.
+    /// the enemy's ahead along x. Each mission is ended as the game ends it.
     /// </summary>
-    public class BallistaTests
+    public class BallistaTests : IDisposable
     {
         private const float Step = 0.05f;
 
@@ -65,6 +65,11 @@ namespace BallistaOnBattleField.Tests
                 mission.OnFormationUnitsSpawned(player);
             }
             mission.OnFormationUnitsSpawned(enemy);
+        }
+
+        public void Dispose()
+        {
+            mission?.End();
         }
 
         private void Tick(int ticks, InputKey? pressed = null)
@@ -138,6 +143,8 @@ namespace BallistaOnBattleField.Tests
             Assert.Equal(start.Y, origin.y, 0.01);
             Assert.Equal(3f, origin.Distance(Ballistas[1].Frame.origin), 0.01);
             Assert.All(Ballistas, b => Assert.Equal(mission.Scene.GetGroundHeightAtPosition(b.Frame.origin), b.Frame.origin.z, 0.01));
+            Vec3 firstEnemy = enemy.Agents[0].Position;
+            Assert.All(Ballistas, b => Assert.Equal(1f, Vec3.DotProduct(b.Frame.rotation.f, (firstEnemy - b.Frame.origin).NormalizedCopy()), 3));
         }
 
         [Theory]
@@ -231,6 +238,20 @@ namespace BallistaOnBattleField.Tests
             int before = stopLines();
             mission.End();
             Assert.Equal(stops, stopLines() - before);
+        }
+
+        [Fact]
+        public void TheNextMissionsCrewsFireAfterOneEndedWithABoltInFlight()
+        {
+            MBSubModuleBase module = Load();
+            Open(module);
+            Tick(1, InputKey.E);
+            TickUntil(() => mission.Missiles.Count > 0);
+            mission.End();
+            Open(module);
+            Tick(1, InputKey.E);
+            Tick(60);
+            Assert.Equal(2, Ballistas.Count(b => b.startingAmmoCount < 40));
         }
     }
 }

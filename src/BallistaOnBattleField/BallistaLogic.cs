@@ -65,7 +65,8 @@ namespace BallistaOnBattleField
 
         /// <summary>
         /// Keyed by shooter agent index, so one pilot has at most one bouncing bolt tracked; a
-        /// second shot before removal makes Add throw. Static, so entries outlive a mission.
+        /// second shot before removal makes Add throw. Emptied when the mission ends, as agent
+        /// indices start again in the next one.
         /// </summary>
         private static Dictionary<int, BallistaStack> Shoot = new Dictionary<int, BallistaStack>();
 
@@ -121,8 +122,8 @@ namespace BallistaOnBattleField
             Vec3 vec2 = Vec3.CrossProduct(vec, Vec3.Up).NormalizedCopy();
             if (vec2.Length == 0f)
             {
-                vec.z += 0.0001f;
-                Vec3.CrossProduct(vec, Vec3.Up).NormalizedCopy();
+                vec.x += 0.0001f;
+                vec2 = Vec3.CrossProduct(vec, Vec3.Up).NormalizedCopy();
             }
 
             Vec3 right = Vec3.CrossProduct(vec2, vec);
@@ -353,7 +354,7 @@ namespace BallistaOnBattleField
                 MatrixFrame matrix = new MatrixFrame
                 {
                     origin = vecPos,
-                    rotation = lookAt(in vecPos, GetFirstEny())
+                    rotation = lookAt(GetFirstEny(), in vecPos)
                 };
                 AddBallista(matrix);
                 Vec2 essai6 = vecPos.AsVec2 + perp * 3;
@@ -511,7 +512,8 @@ namespace BallistaOnBattleField
         }
 
         /// <summary>
-        /// Clears only crewed slots, then resets the count so the array is treated as empty.
+        /// Clears only crewed slots, then resets the count so the array is treated as empty, and
+        /// drops the bolts still tracked.
         /// </summary>
         public override void OnRemoveBehaviour()
         {
@@ -532,6 +534,7 @@ namespace BallistaOnBattleField
                 }
             }
             Batterie_count = 0;
+            Shoot.Clear();
         }
     }
 }
