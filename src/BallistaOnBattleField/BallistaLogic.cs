@@ -112,25 +112,25 @@ namespace BallistaOnBattleField
         /// </summary>
         public Mat3 lookAt(in Vec3 target, in Vec3 eye)
         {
-            Vec3 vec = (target - eye).NormalizedCopy();
+            Vec3 forward = (target - eye).NormalizedCopy();
             // Coincident points give a zero direction, so straight up is used instead.
-            if (vec.Length == 0f)
+            if (forward.Length == 0f)
             {
-                vec.z = 1f;
+                forward.z = 1f;
             }
 
-            Vec3 vec2 = Vec3.CrossProduct(vec, Vec3.Up).NormalizedCopy();
-            if (vec2.Length == 0f)
+            Vec3 side = Vec3.CrossProduct(forward, Vec3.Up).NormalizedCopy();
+            if (side.Length == 0f)
             {
-                vec.x += 0.0001f;
-                vec2 = Vec3.CrossProduct(vec, Vec3.Up).NormalizedCopy();
+                forward.x += 0.0001f;
+                side = Vec3.CrossProduct(forward, Vec3.Up).NormalizedCopy();
             }
 
-            Vec3 right = Vec3.CrossProduct(vec2, vec);
-            vec2.w = 0f - Vec3.DotProduct(vec2, eye);
-            vec.w = 0f - Vec3.DotProduct(vec, eye);
-            right.w = 0f - Vec3.DotProduct(right, eye);
-            return new Mat3(vec2, vec, right);
+            Vec3 up = Vec3.CrossProduct(side, forward);
+            side.w = 0f - Vec3.DotProduct(side, eye);
+            forward.w = 0f - Vec3.DotProduct(forward, eye);
+            up.w = 0f - Vec3.DotProduct(up, eye);
+            return new Mat3(side, forward, up);
         }
 
         /// <summary>
@@ -342,9 +342,9 @@ namespace BallistaOnBattleField
             }
             Vec3 vecPos = formation.GetUnitWithIndex(0).Position;
             Vec2 dir = (GetEnemyPos(team) - vecPos.AsVec2).Normalized();
-            Vec2 essai7 = vecPos.AsVec2 + dir * 3;
-            vecPos.x = essai7.X;
-            vecPos.y = essai7.Y;
+            Vec2 lineStart = vecPos.AsVec2 + dir * 3;
+            vecPos.x = lineStart.X;
+            vecPos.y = lineStart.Y;
             Vec2 perp = new Vec2(dir.Y, -dir.X);
             for (int i = 0; i < Batterie_Nb; i++)
             {
@@ -357,9 +357,9 @@ namespace BallistaOnBattleField
                     rotation = lookAt(GetFirstEny(), in vecPos)
                 };
                 AddBallista(matrix);
-                Vec2 essai6 = vecPos.AsVec2 + perp * 3;
-                vecPos.x = essai6.X;
-                vecPos.y = essai6.Y;
+                Vec2 nextSlot = vecPos.AsVec2 + perp * 3;
+                vecPos.x = nextSlot.X;
+                vecPos.y = nextSlot.Y;
             }
             if (formation != null && bAttachPilot)
             {

@@ -53,14 +53,14 @@ namespace BallistaOnBattleField
             Agent result;
             Agent agent = null;
             float minDist = 999;
-            Vec2 asVec = UsableMachine.PilotAgent.Position.AsVec2;
+            Vec2 pilotPosition = UsableMachine.PilotAgent.Position.AsVec2;
             Team playerTeam = Mission.Current.PlayerTeam;
             int k = 1;
-            foreach (Agent enemy in Mission.Current.GetNearbyEnemyAgents(asVec, 150, playerTeam))
+            foreach (Agent enemy in Mission.Current.GetNearbyEnemyAgents(pilotPosition, 150, playerTeam))
             {
                 if (enemy.IsActive())
                 {
-                    float dist = enemy.Position.AsVec2.Distance(asVec);
+                    float dist = enemy.Position.AsVec2.Distance(pilotPosition);
                     if (minDist>dist)
                     {
                         minDist = dist;
@@ -181,12 +181,12 @@ namespace BallistaOnBattleField
             Agent pilotAgent = UsableMachine.PilotAgent;
             EquipmentIndex weaponIndex = EquipmentIndex.Weapon0;
             Vec3 position = pilotAgent.Position;
-            Vec3 vec = _target.Position + position;
+            Vec3 velocity = _target.Position + position;
             bool hasRigidBody = false;
             int forcedMissileIndex = -1;
             if (pilotAgent.Formation.FiringOrder.OrderType != OrderType.HoldFire)
             {
-                _BL.ShotBallista(mMissionWeapon, pilotAgent, weaponIndex, position, vec, _target, hasRigidBody, forcedMissileIndex);
+                _BL.ShotBallista(mMissionWeapon, pilotAgent, weaponIndex, position, velocity, _target, hasRigidBody, forcedMissileIndex);
             }
         }
 
