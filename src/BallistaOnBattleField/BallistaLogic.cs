@@ -75,8 +75,6 @@ namespace BallistaOnBattleField
         /// </summary>
         private Batterie[] myWpn = new Batterie[8];
 
-        private MyBallistaAIcs MB;
-
         private IDictionary<int, Mission.Missile> missile = new Dictionary<int, Mission.Missile>();
 
         private ConfigParam config;
@@ -127,9 +125,9 @@ namespace BallistaOnBattleField
             }
 
             Vec3 up = Vec3.CrossProduct(side, forward);
-            side.w = 0f - Vec3.DotProduct(side, eye);
-            forward.w = 0f - Vec3.DotProduct(forward, eye);
-            up.w = 0f - Vec3.DotProduct(up, eye);
+            side.w = -Vec3.DotProduct(side, eye);
+            forward.w = -Vec3.DotProduct(forward, eye);
+            up.w = -Vec3.DotProduct(up, eye);
             return new Mat3(side, forward, up);
         }
 
@@ -261,7 +259,7 @@ namespace BallistaOnBattleField
                 return;
             }
             // With no attacker the victim is recorded as its own attacker.
-            Blow blow = new Blow(((atk) != null) ? atk.Index : agent.Index)
+            Blow blow = new Blow(atk != null ? atk.Index : agent.Index)
             {
                 DamageType = DamageTypes.Blunt,
                 BoneIndex = agent.Monster.HeadLookDirectionBoneIndex,
@@ -349,8 +347,7 @@ namespace BallistaOnBattleField
             for (int i = 0; i < Batterie_Nb; i++)
             {
                 // Each slot is snapped to the ground so ballistas on slopes do not float or sink.
-                float groundHeightAtPosition = Mission.Current.Scene.GetGroundHeightAtPosition(vecPos);
-                vecPos.z = groundHeightAtPosition;
+                vecPos.z = Mission.Current.Scene.GetGroundHeightAtPosition(vecPos);
                 MatrixFrame matrix = new MatrixFrame
                 {
                     origin = vecPos,
@@ -426,8 +423,7 @@ namespace BallistaOnBattleField
             {
                 if (myWpn[i].Wpn.usableMachine.PilotAgent!=null && myWpn[i].Wpn.usableMachine.PilotAgent.Index == userAgent.Index)
                 {
-                    MB = new MyBallistaAIcs(this, myWpn[i].Wpn);
-                    myWpn[i].Egn = MB;
+                    myWpn[i].Egn = new MyBallistaAIcs(this, myWpn[i].Wpn);
                     myWpn[i].Pilot = userAgent;
                     myWpn[i].EgnOk = true;
                     return;
@@ -504,8 +500,7 @@ namespace BallistaOnBattleField
                 {
                     if (myWpn[i].EgnOk)
                     {
-                        MB = myWpn[i].Egn;
-                        MB.OnTick(dt);
+                        myWpn[i].Egn.OnTick(dt);
                     }
                 }                
             }

@@ -50,7 +50,6 @@ namespace BallistaOnBattleField
         /// </summary>
         private Agent GetTarget()
         {
-            Agent result;
             Agent agent = null;
             float minDist = 999;
             Vec2 pilotPosition = UsableMachine.PilotAgent.Position.AsVec2;
@@ -73,16 +72,7 @@ namespace BallistaOnBattleField
                     break;
                 }
             }                      
-            
-            if (agent != null)
-            {
-                result = agent;
-            }
-            else
-            {
-                result = null;
-            }
-            return result;
+            return agent;
         }
 
         /// <summary>
@@ -132,7 +122,7 @@ namespace BallistaOnBattleField
                 if (_targetEvaluationTimer.Check(MBCommon.GetTime(MBCommon.TimeType.Mission)))
                 {
                     // Checked every 0.5 seconds; four failed line-of-fire checks drop the target.
-                    if (!(UsableMachine as RangedSiegeWeapon).CanShootAtBox(_target.CollisionCapsule.GetBoxMin(), _target.CollisionCapsule.GetBoxMax()))
+                    if (!rangedSiegeWeapon.CanShootAtBox(_target.CollisionCapsule.GetBoxMin(), _target.CollisionCapsule.GetBoxMax()))
                     {
                         _cannotShootCounter++;
                     }
