@@ -61,7 +61,7 @@ namespace BallistaOnBattleField
         }
         private int Batterie_count = 0;
 
-        private readonly int MaxBallista = 8;
+        private const int MaxBallista = 8;
 
         /// <summary>
         /// Keyed by shooter agent index, so one pilot has at most one bouncing bolt tracked; a
@@ -71,9 +71,9 @@ namespace BallistaOnBattleField
         private static Dictionary<int, BallistaStack> Shoot = new Dictionary<int, BallistaStack>();
 
         /// <summary>
-        /// Fixed at eight slots to match MaxBallista; Batterie_count is the number filled.
+        /// One slot per possible ballista; Batterie_count is the number filled.
         /// </summary>
-        private Batterie[] myWpn = new Batterie[8];
+        private Batterie[] myWpn = new Batterie[MaxBallista];
 
         private IDictionary<int, Mission.Missile> missile = new Dictionary<int, Mission.Missile>();
 
