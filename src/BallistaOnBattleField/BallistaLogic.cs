@@ -160,7 +160,7 @@ namespace BallistaOnBattleField
             // Normalize returns the old length, so speed is that length capped by Power; e.g. a
             // length of 500 with Power 320 gives 320.
             float speed = Math.Min(iPower, dir.Normalize());
-            BallistaStack _ballist = new BallistaStack
+            BallistaStack bolt = new BallistaStack
             {
                 agt = shooterAgent,
                 ammo = _ammoWeapon,
@@ -173,9 +173,9 @@ namespace BallistaOnBattleField
                 idx = forcedMissileIndex,
                 Ricochet = Ric
             };
-            Shoot.Add(shooterAgent.Index, _ballist);
-            _ballist.ammo.SetRandomGlossMultiplier(2);
-            RicochetBallista(_ballist, Target);
+            Shoot.Add(shooterAgent.Index, bolt);
+            bolt.ammo.SetRandomGlossMultiplier(2);
+            RicochetBallista(bolt, Target);
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace BallistaOnBattleField
         /// until then "*" is used as a prefix.
         /// </summary>
         private static string thePath = "*";
-        public static void WriteToFile(string errorMessage, string className, string optioPath = "*")
+        public static void WriteToFile(string errorMessage, string className, string optionPath = "*")
         {
             DateTime now = System.DateTime.Now;
             string day_str = string.Format("{0:yyyy-MM-dd}", now);
@@ -21,7 +21,7 @@ namespace BallistaOnBattleField
             fn = fn.Replace("/", "-");
             if (thePath == "*")
             {
-                thePath = optioPath;
+                thePath = optionPath;
             }
             string path = $"{thePath}{fn}";
             if (!Directory.Exists(thePath))

@@ -167,7 +167,7 @@ namespace BallistaOnBattleField
         private void ShotBallista()
         {
             ItemObject itemObjectById = MyItems.GetItemObjectById("ballista_projectile_burning");
-            MissionWeapon mMissionWeapon = new MissionWeapon(itemObjectById, UsableMachine.PilotAgent.Team.Banner);
+            MissionWeapon ammoWeapon = new MissionWeapon(itemObjectById, UsableMachine.PilotAgent.Team.Banner);
             Agent pilotAgent = UsableMachine.PilotAgent;
             EquipmentIndex weaponIndex = EquipmentIndex.Weapon0;
             Vec3 position = pilotAgent.Position;
@@ -176,7 +176,7 @@ namespace BallistaOnBattleField
             int forcedMissileIndex = -1;
             if (pilotAgent.Formation.FiringOrder.OrderType != OrderType.HoldFire)
             {
-                _BL.ShotBallista(mMissionWeapon, pilotAgent, weaponIndex, position, velocity, _target, hasRigidBody, forcedMissileIndex);
+                _BL.ShotBallista(ammoWeapon, pilotAgent, weaponIndex, position, velocity, _target, hasRigidBody, forcedMissileIndex);
             }
         }
 
